@@ -3,6 +3,9 @@ using System.Text.Json.Serialization;
 
 namespace PrintHelper;
 
+/// <param name="Connected">Its USB device is present; a port that is not USB always counts as connected.</param>
+public sealed record PrinterQueue(string Name, string Port, bool Default, bool Offline, bool Connected);
+
 public sealed record ListResult(IReadOnlyList<PrinterQueue> Queues);
 
 /// <summary>
