@@ -1,6 +1,5 @@
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 using PrintHelper;
 
 return Run(args);
@@ -72,7 +71,7 @@ static int Run(string[] args) {
 
 // Writes exactly one JSON line to stdout using source-generated metadata and returns the given
 // exit code.
-static int Json<T>(T value, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> typeInfo, int exitCode = 0) {
+static int Json<T>(T value, JsonTypeInfo<T> typeInfo, int exitCode = 0) {
     Console.Out.WriteLine(JsonSerializer.Serialize(value, typeInfo));
     Console.Out.Flush();
     return exitCode;

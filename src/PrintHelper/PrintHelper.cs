@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace PrintHelper;
 
 /// <param name="Connected">Its USB device is present; a port that is not USB always counts as connected.</param>
