@@ -53,7 +53,7 @@ public static class UsbPrint
     [DllImport("setupapi.dll", SetLastError = true)]
     private static extern bool SetupDiDestroyDeviceInfoList(nint deviceInfoSet);
 
-    /// <summary>Canonical port names ("USB001002", ...) of every present usbprint device interface.</summary>
+    /// <summary>Canonical port names ("USB001", ...) of every present usbprint device interface.</summary>
     public static IReadOnlySet<string> PresentPorts()
     {
         // A static readonly field cannot be passed by ref, so the GUID is copied into a local
