@@ -37,9 +37,8 @@ static int Run(string[] args) {
                 var file = options.Required("file");
                 var printer = options.Required("printer");
                 var paper = options.Required("paper");
-                // Without --copies the count is 1; with it, Int supplies the value and its parsing
-                // rules.
-                var copies = options.Has("copies") ? options.Int("copies", 1) : 1;
+                // Without --copies the count is 1.
+                var copies = options.Int("copies", 1);
                 // Only 6x4 paper is accepted; every other size is a usage error with exit code 2.
                 if (paper != "6x4") throw new UsageException($"unsupported --paper '{paper}' (only 6x4)");
                 // The file is checked before printing, so a bad path or format ends as a usage
